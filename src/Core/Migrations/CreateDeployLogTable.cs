@@ -1,0 +1,57 @@
+using System.Reflection.PortableExecutable;
+using Microsoft.Extensions.Logging;
+using NPoco;
+using Umbraco.Cms.Infrastructure.Migrations;
+using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
+
+namespace StatiGen.Core.Migrations
+{
+    public class CreateDeployLogTable : MigrationBase
+    {
+
+        public CreateDeployLogTable(IMigrationContext context)
+            : base(context)
+        { }
+
+        protected override void Migrate()
+        {
+            Logger.LogDebug("Running migration {MigrationStep}","CreateDeployLogTable");
+
+            if (!TableExists("statigenDeployLog"))
+            {
+                Create.Table<StatigenDeployLogSchema>().Do();
+            } else {
+                Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenDeployLog");
+            }
+        }
+
+
+        [TableName("statigenDeployLog")]
+        [PrimaryKey("id", AutoIncrement = true)]
+        [ExplicitColumns]
+        public class StatigenDeployLogSchema
+        {
+            [Column("id")]
+            [PrimaryKeyColumn(AutoIncrement = true, IdentitySeed = 1)]
+            public int Id { get; set; }
+
+            [Column("deployId")]
+            [Index(IndexTypes.NonClustered)]
+            public int DeployId { get; set; }
+
+            [Column("documentId")]
+            [NullSetting(NullSetting = NullSettings.Null)]
+            public int DocumentId { get; set; }
+
+            [Column("created")]
+            public System.DateTime Created { get; set; } = System.DateTime.UtcNow;
+
+            [Column("level")]
+            public string Level { get; set; } = string.Empty;
+
+            [Column("message")]
+            public string Message { get; set; } = string.Empty;
+
+        }
+    }
+}

@@ -1,0 +1,92 @@
+using System.Security.Cryptography;
+using StatiGen.Core.Models;
+using StatiGen.Core.Models.Data;
+using StatiGen.Core.Repositories;
+using StatiGen.Core.Store;
+
+namespace StatiGen.Core.Services;
+
+public class DeployedFileService : IDeployedFileService
+{
+    private readonly IDeployedFileRepository _deployedFileRepository;
+    private readonly IStore _store;
+
+    public DeployedFileService(IDeployedFileRepository deployedFileRepository, IStore store)
+    {
+        _deployedFileRepository = deployedFileRepository;
+        _store = store;
+    }
+
+    public void FileDeployed(Site site, string path, byte[] fileContents)
+    {
+        using var md5 = MD5.Create();
+
+        var checksum = Convert.ToBase64String(md5.ComputeHash(fileContents));
+
+        var deployedFile = _deployedFileRepository.GetBySiteAndPath(site.Id, path);
+
+        if (deployedFile != null)
+        {
+            deployedFile.Checksum = checksum;
+
+            _deployedFileRepository.Update(deployedFile.Id, deployedFile);
+        }
+        else
+        {
+            _deployedFileRepository.Insert(new DeployedFile
+            {
+                SiteId = site.Id,
+                Path = path,
+                Checksum = checksum
+            });
+        }
+    }
+
+    public void FileRemoved(Site site, string path)
+    {
+        var deployedFile = _deployedFileRepository.GetBySiteAndPath(site.Id, path);
+
+        if (deployedFile != null)
+        {
+            _deployedFileRepository.Delete(deployedFile.Id);
+        }
+    }
+
+    public IEnumerable<DeployedFile> GetDeployedFiles(Site site)
+    {
+        using (MD5.Create())
+        {
+            return _deployedFileRepository.GetBySiteId(site.Id);
+        }
+    }
+
+    public bool IsFileNew(Site site, string path)
+    {
+        using var md5 = MD5.Create();
+
+        var deployedFile = _deployedFileRepository.GetBySiteAndPath(site.Id, path);
+
+        if (deployedFile != null)
+        {
+            return false;
+        }
+
+        return true;
+    }
+
+    public bool IsFileDeployed(Site site, string path, byte[] fileContents)
+    {
+        using var md5 = MD5.Create();
+
+        var checksum = Convert.ToBase64String(md5.ComputeHash(fileContents));
+
+        var deployedFile = _deployedFileRepository.GetBySiteAndPath(site.Id, path);
+
+        if (deployedFile != null)
+        {
+            return checksum == deployedFile.Checksum;
+        }
+
+        return false;
+    }
+}

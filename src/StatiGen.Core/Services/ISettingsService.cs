@@ -1,0 +1,8 @@
+using StatiGen.Core.Models.AppSettings;
+
+namespace StatiGen.Core.Services;
+
+public interface ISettingsService
+{
+    StatiGenConfig GetAppSettings();
+}

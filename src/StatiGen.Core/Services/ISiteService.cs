@@ -1,0 +1,8 @@
+using StatiGen.Core.Models.Data;
+
+namespace StatiGen.Core.Services;
+
+public interface ISiteService
+{
+    Site GetSiteByNode(int nodeId);
+}

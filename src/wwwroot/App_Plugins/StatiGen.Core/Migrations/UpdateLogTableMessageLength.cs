@@ -1,0 +1,48 @@
+using Microsoft.Extensions.Logging;
+using Umbraco.Cms.Infrastructure.Migrations;
+using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
+
+namespace StatiGen.Core.Migrations
+{
+    public class UpdateLogTableMessageLength : MigrationBase
+    {
+        public UpdateLogTableMessageLength(IMigrationContext context) : base(context) { }
+
+        protected override void Migrate()
+        {
+            Logger.LogDebug("Running migration {MigrationStep}", "Updating Message Table Length");
+
+            if (TableExists("statigenBuildLog"))
+            {
+                var specialType = SqlSyntax.GetSpecialDbType(new SpecialDbType(SpecialDbTypes.NVARCHARMAX));
+
+                if (ColumnExists("statigenBuildLog", "message"))
+                {
+                    Alter.Table("statigenBuildLog")
+                        .AlterColumn("message")
+                        .AsCustom(specialType)
+                        .Nullable()
+                        .Do();
+                }
+                else
+                {
+                    Logger.LogDebug("The column message in the table {DbTable} already exists, skipping", "statigenBuildLog");
+                }
+
+                if (ColumnExists("statigenDeployLog", "message"))
+                {
+                    Alter.Table("statigenDeployLog")
+                        .AlterColumn("message")
+                        .AsCustom(specialType)
+                        .Nullable()
+                        .Do();
+                }
+                else
+                {
+                    Logger.LogDebug("The column message in the table {DbTable} already exists, skipping", "statigenDeployLog");
+                }
+            }
+
+        }
+    }
+}
