@@ -4,13 +4,13 @@ using Umbraco.Cms.Infrastructure.Migrations;
 
 namespace StatiGen.Core.Migrations
 {
-   public class BuildTableAddBuildType : MigrationBase
+   public class BuildTableAddBuildType : AsyncMigrationBase
     {
         public BuildTableAddBuildType(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}", "buildType to the Build Table");
 
@@ -31,6 +31,8 @@ namespace StatiGen.Core.Migrations
                     Logger.LogDebug("The column buildType in the table {DbTable} already exists, skipping", "statigenBuild");
                 }
             }
+
+            return Task.CompletedTask;
         }
 
     }

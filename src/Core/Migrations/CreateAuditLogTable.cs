@@ -7,14 +7,14 @@ using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreateAuditLogTable : MigrationBase
+    public class CreateAuditLogTable : AsyncMigrationBase
     {
 
         public CreateAuditLogTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreateAuditLogTable");
 
@@ -26,6 +26,8 @@ namespace StatiGen.Core.Migrations
             {
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenAuditLog");
             }
+
+            return Task.CompletedTask;
         }
 
 

@@ -6,14 +6,14 @@ using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreateBuildLogTable : MigrationBase
+    public class CreateBuildLogTable : AsyncMigrationBase
     {
 
         public CreateBuildLogTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreateBuildLogTable");
 
@@ -25,6 +25,8 @@ namespace StatiGen.Core.Migrations
             {
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenBuildLog");
             }
+
+            return Task.CompletedTask;
         }
 
 

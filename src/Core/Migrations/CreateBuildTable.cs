@@ -6,14 +6,14 @@ using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreateBuildTable : MigrationBase
+    public class CreateBuildTable : AsyncMigrationBase
     {
 
         public CreateBuildTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreateBuildTable");
 
@@ -23,6 +23,8 @@ namespace StatiGen.Core.Migrations
             } else {
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenBuild");
             }
+
+            return Task.CompletedTask;
         }
 
 

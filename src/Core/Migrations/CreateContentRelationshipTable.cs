@@ -6,13 +6,13 @@ using static StatiGen.Core.Migrations.CreateDeployTable;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreateContentRelationshipTable : MigrationBase
+    public class CreateContentRelationshipTable : AsyncMigrationBase
     {
         public CreateContentRelationshipTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreateContentRelationshipTable");
 
@@ -25,8 +25,7 @@ namespace StatiGen.Core.Migrations
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenContentRelationship");
             }
 
-
-
+            return Task.CompletedTask;
         }
 
         [TableName("statigenContentRelationship")]

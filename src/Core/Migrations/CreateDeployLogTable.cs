@@ -6,14 +6,14 @@ using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreateDeployLogTable : MigrationBase
+    public class CreateDeployLogTable : AsyncMigrationBase
     {
 
         public CreateDeployLogTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreateDeployLogTable");
 
@@ -23,6 +23,8 @@ namespace StatiGen.Core.Migrations
             } else {
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenDeployLog");
             }
+
+            return Task.CompletedTask;
         }
 
 

@@ -6,14 +6,14 @@ using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreateDeployTable : MigrationBase
+    public class CreateDeployTable : AsyncMigrationBase
     {
 
         public CreateDeployTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreateDeployTable");
 
@@ -23,6 +23,8 @@ namespace StatiGen.Core.Migrations
             } else {
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenDeploy");
             }
+
+            return Task.CompletedTask;
         }
 
 

@@ -1,20 +1,19 @@
 using NPoco;
 using Umbraco.Cms.Infrastructure.Migrations;
 using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
-using StatiGen.Core.Enums;
 using static StatiGen.Core.Migrations.CreateSiteTable;
 using NPoco.FluentMappings;
 using Microsoft.Extensions.Logging;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreateDeployedFileTable : MigrationBase
+    public class CreateDeployedFileTable : AsyncMigrationBase
     {
         public CreateDeployedFileTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreateDeployedFilesTable");
 
@@ -26,6 +25,8 @@ namespace StatiGen.Core.Migrations
             {
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenDeployedFile");
             }
+
+            return Task.CompletedTask;
         }
 
         [TableName("statigenDeployedFile")]

@@ -5,13 +5,13 @@ using Microsoft.Extensions.Logging;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreatePendingChangeTable : MigrationBase
+    public class CreatePendingChangeTable : AsyncMigrationBase
     {
         public CreatePendingChangeTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreatePendingChangeTable");
 
@@ -23,6 +23,8 @@ namespace StatiGen.Core.Migrations
             {
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenPendingChange");
             }
+
+            return Task.CompletedTask;
         }
 
         [TableName("statigenPendingChange")]

@@ -1,19 +1,18 @@
 using NPoco;
 using Umbraco.Cms.Infrastructure.Migrations;
 using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
-using StatiGen.Core.Enums;
 using NPoco.FluentMappings;
 using Microsoft.Extensions.Logging;
 
 namespace StatiGen.Core.Migrations
 {
-    public class CreateSiteTable : MigrationBase
+    public class CreateSiteTable : AsyncMigrationBase
     {
         public CreateSiteTable(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}","CreateSiteTable");
 
@@ -23,6 +22,8 @@ namespace StatiGen.Core.Migrations
             } else {
                 Logger.LogDebug("The database table {DbTable} already exists, skipping", "statigenSite");
             }
+
+            return Task.CompletedTask;
         }
 
         [TableName("statigenSite")]

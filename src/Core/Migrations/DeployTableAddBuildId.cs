@@ -4,13 +4,13 @@ using Umbraco.Cms.Infrastructure.Migrations;
 
 namespace StatiGen.Core.Migrations
 {
-   public class DeployTableAddBuildId : MigrationBase
+   public class DeployTableAddBuildId : AsyncMigrationBase
     {
         public DeployTableAddBuildId(IMigrationContext context)
             : base(context)
         { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}", "BuildDeployed to the Deploy Table");
 
@@ -31,6 +31,8 @@ namespace StatiGen.Core.Migrations
                     Logger.LogDebug("The column buildDeployed in the table {DbTable} already exists, skipping", "statigenDeploy");
                 }
             }
+
+            return Task.CompletedTask;
         }
 
     }

@@ -4,7 +4,6 @@ using StatiGen.Core.Models;
 using StatiGen.Core.Models.Data;
 using StatiGen.Core.Repositories;
 using StatiGen.Core.Services;
-using StatiGen.Core.Services.Base;
 using Umbraco.Cms.Core.Events;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Notifications;

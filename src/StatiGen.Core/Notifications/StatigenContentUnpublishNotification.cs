@@ -13,7 +13,6 @@ using Umbraco.Cms.Core.Security;
 using Umbraco.Extensions;
 using Umbraco.Cms.Web.Common.PublishedModels;
 using Umbraco.Cms.Web.Common.DependencyInjection;
-using StatiGen.Core.Services.Base;
 
 namespace StatiGen.Core.Notifications
 {

@@ -1,7 +1,6 @@
 using NPoco;
 using StatiGen.Core.Models.Data;
 using StatiGen.Core.Models.Repository;
-using Umbraco.Cms.Core.Scoping;
 using Umbraco.Cms.Infrastructure.Persistence;
 using Umbraco.Cms.Infrastructure.Scoping;
 using Umbraco.Extensions;

@@ -6,7 +6,6 @@ using Umbraco.Extensions;
 using StatiGen.Core.Models.Repository;
 using StatiGen.Core.Models.Data;
 using Umbraco.Cms.Infrastructure.Services.Implement;
-using StatiGen.Core.Handlers;
 
 namespace StatiGen.Core.Repositories;
 

@@ -8,7 +8,6 @@ using Umbraco.Extensions;
 using StatiGen.Core.Models.Repository;
 using StatiGen.Core.Models.Data;
 using Umbraco.Cms.Infrastructure.Services.Implement;
-using StatiGen.Core.Handlers;
 using Umbraco.Cms.Web.Common.Security;
 
 namespace StatiGen.Core.Repositories;

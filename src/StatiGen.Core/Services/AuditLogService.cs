@@ -11,6 +11,7 @@ public class AuditLogService : IAuditLogService
     private const string LevelInformation = "INFORMATION";
     private const string LevelWarning = "WARNING";
     private const string LevelError = "ERROR";
+    public const string ActionDeploy = "Deploy";
 
     private readonly IAuditLogRepository _auditLogRepository;
     private readonly IBackOfficeSecurityAccessor _backOfficeSecurityAccessor;

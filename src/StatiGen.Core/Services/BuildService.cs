@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using StatiGen.Core.Builders;
-using StatiGen.Core.ExtensionMethods;
 using StatiGen.Core.Interfaces;
 using StatiGen.Core.Models.Builder;
 using StatiGen.Core.Models.Data;
@@ -106,7 +105,7 @@ namespace StatiGen.Core.Services
                 BuildType = "full"
             });
 
-            _ = _auditLogService.Log(siteId, "Full Build", build.Id.ToString(), "Site '" + site.Name + "'", -100);
+            _auditLogService.Log(siteId, "Full Build", build.Id.ToString(), "Site '" + site.Name + "'", -100);
 
             _buildLogService.Important(build.Id, "Starting Build (Full Site)");
 
@@ -374,7 +373,7 @@ namespace StatiGen.Core.Services
                 SiteId = site.Id,
                 BuildType = "incremental"
             });
-            _ = _auditLogService.Log(site.Id, "Incremental Build", build.Id.ToString(), $"Site '{site.Name}' (Page: '{pageId}')", userId);
+            _auditLogService.Log(site.Id, "Incremental Build", build.Id.ToString(), $"Site '{site.Name}' (Page: '{pageId}')", userId);
 
             // Check the cache
             var cache = sr.UmbracoContext.Content;
@@ -789,8 +788,8 @@ namespace StatiGen.Core.Services
                 {
                     build.Status = "error";
                     _ = _buildRepository.Update(build.Id, build);
-                    _ = _buildLogService.Error(build.Id, "Timeout occured. Scheduled cleanup marking this as incomplete");
-                    _ = _buildLogService.SaveLogs(build.Id);
+                    _buildLogService.Error(build.Id, "Timeout occured. Scheduled cleanup marking this as incomplete");
+                    _buildLogService.SaveLogs(build.Id);
                 }
             }
             return true;

@@ -1,5 +1,4 @@
 using StatiGen.Core.Constants;
-using StatiGen.Core.Helpers;
 using System.Linq;
 using repo = StatiGen.Core.Models.Repository;
 

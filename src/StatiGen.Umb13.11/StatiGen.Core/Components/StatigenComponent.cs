@@ -8,7 +8,7 @@ using StatiGen.Core.Migrations;
 
 namespace StatiGen.Core.Components;
 
-public class StatigenComponent : Umbraco.Cms.Core.Composing.IComponent
+public class StatigenComponent : Umbraco.Cms.Core.Composing.IAsyncComponent
 {
     private readonly IScopeProvider _scopeProvider;
     private readonly IMigrationPlanExecutor _migrationPlanExecutor;
@@ -27,7 +27,7 @@ public class StatigenComponent : Umbraco.Cms.Core.Composing.IComponent
         _runtimeState = runtimeState;
     }
 
-    public void Initialize()
+    public async Task InitializeAsync(bool isRestarting, CancellationToken cancellationToken)
     {
         // Ensure we are NOT in an install process, but we are actually installed, we could be
         // booting up pending packaging migrations, those will get executed by the Upgrader
@@ -73,10 +73,9 @@ public class StatigenComponent : Umbraco.Cms.Core.Composing.IComponent
 
         // go!
         var upgrader = new Upgrader(migrationPlan);
-        upgrader.Execute(_migrationPlanExecutor, _scopeProvider, _keyValueService);
+        await upgrader.ExecuteAsync(_migrationPlanExecutor, _scopeProvider, _keyValueService);
     }
 
-    public void Terminate()
-    {
-    }
+    public Task TerminateAsync(bool isRestarting, CancellationToken cancellationToken)
+        => Task.CompletedTask;
 }

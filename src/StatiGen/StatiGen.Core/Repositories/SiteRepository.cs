@@ -1,4 +1,4 @@
-using StatiGen.Core.Mappers;
+using Umbraco.Extensions;
 using StatiGen.Core.Models.Data;
 using StatiGen.Core.Models.Repository;
 using Umbraco.Cms.Infrastructure.Persistence;

@@ -5,7 +5,7 @@ using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class SiteGroupSupport : MigrationBase
+    public class SiteGroupSupport : AsyncMigrationBase
     {
         public SiteGroupSupport(IMigrationContext context) : base(context)
         {
@@ -24,7 +24,7 @@ namespace StatiGen.Core.Migrations
             [NullSetting(NullSetting = NullSettings.NotNull)]
             public string? Name { get; set; }
         }
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}", "Adding Site Group Table Support");
             if (!TableExists("statigenSiteGroup"))
@@ -47,6 +47,8 @@ namespace StatiGen.Core.Migrations
                     Logger.LogDebug("The column groupId in the table {DbTable} already exists, skipping", "statigenSite");
                 }
             }
+
+            return Task.CompletedTask;
          }
     } 
 }

@@ -3,11 +3,11 @@ using Umbraco.Cms.Infrastructure.Migrations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class SiteTableAddBuildMode : MigrationBase
+    public class SiteTableAddBuildMode : AsyncMigrationBase
     {
         public SiteTableAddBuildMode(IMigrationContext context) : base(context) { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}", "Build Mode Added to the Site Table");
 
@@ -31,6 +31,8 @@ namespace StatiGen.Core.Migrations
                     Logger.LogDebug("The column multiSite in the table {DbTable} already exists, skipping", "statigenSite");
                 }
             }
+
+            return Task.CompletedTask;
         }
     }
 }

@@ -3,11 +3,11 @@ using Umbraco.Cms.Infrastructure.Migrations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class SiteTableAddExtendedBuildActions : MigrationBase
+    public class SiteTableAddExtendedBuildActions : AsyncMigrationBase
     {
         public SiteTableAddExtendedBuildActions(IMigrationContext context) : base(context) { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}", "PostBuildActions to the Site Table");
 
@@ -22,6 +22,8 @@ namespace StatiGen.Core.Migrations
                     Logger.LogDebug("The column postBuildActions in the table {DbTable} already exists, skipping", "statigenSite");
                 }
              }
+
+            return Task.CompletedTask;
         }
     }
 }

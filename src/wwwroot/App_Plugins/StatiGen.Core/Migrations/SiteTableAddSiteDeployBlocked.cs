@@ -4,11 +4,11 @@ using Umbraco.Extensions;
 
 namespace StatiGen.Core.Migrations
 {
-    public class SiteTableAddSiteDeployBlocked : MigrationBase
+    public class SiteTableAddSiteDeployBlocked : AsyncMigrationBase
     {
         public SiteTableAddSiteDeployBlocked(IMigrationContext context) : base(context) { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             if (TableExists("statigenSite"))
             {
@@ -34,6 +34,8 @@ namespace StatiGen.Core.Migrations
                     Logger.LogDebug("The column deployBlockedReason in the table {DbTable} already exists, skipping", "statigenSite");
                 }
             }
+
+            return Task.CompletedTask;
         }
     }
 }

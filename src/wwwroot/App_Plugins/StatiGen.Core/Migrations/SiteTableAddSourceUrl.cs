@@ -3,11 +3,11 @@ using Umbraco.Cms.Infrastructure.Migrations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class SiteTableAddSourceUrl : MigrationBase
+    public class SiteTableAddSourceUrl : AsyncMigrationBase
     {
         public SiteTableAddSourceUrl(IMigrationContext context) : base(context) { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}", "SourceUrl to the Site Table");
 
@@ -22,6 +22,8 @@ namespace StatiGen.Core.Migrations
                     Logger.LogDebug("The column sourceUrl in the table {DbTable} already exists, skipping", "statigenSite");
                 }
              }
+
+            return Task.CompletedTask;
         }
     }
 }

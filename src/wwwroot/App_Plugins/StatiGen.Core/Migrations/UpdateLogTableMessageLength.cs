@@ -4,15 +4,16 @@ using Umbraco.Cms.Infrastructure.Persistence.DatabaseAnnotations;
 
 namespace StatiGen.Core.Migrations
 {
-    public class UpdateLogTableMessageLength : MigrationBase
+    public class UpdateLogTableMessageLength : AsyncMigrationBase
     {
         public UpdateLogTableMessageLength(IMigrationContext context) : base(context) { }
 
-        protected override void Migrate()
+        protected override Task MigrateAsync()
         {
             Logger.LogDebug("Running migration {MigrationStep}", "Updating Message Table Length");
 
-            if (TableExists("statigenBuildLog"))
+            // SQLite cannot alter columns (it throws and fails the plan), and its message columns are TEXT already
+            if (TableExists("statigenBuildLog") && SqlSyntax.ProviderName != "Microsoft.Data.Sqlite")
             {
                 var specialType = SqlSyntax.GetSpecialDbType(new SpecialDbType(SpecialDbTypes.NVARCHARMAX));
 
@@ -43,6 +44,7 @@ namespace StatiGen.Core.Migrations
                 }
             }
 
+            return Task.CompletedTask;
         }
     }
 }
