@@ -10,11 +10,13 @@ public class DeployedFileService : IDeployedFileService
 {
     private readonly IDeployedFileRepository _deployedFileRepository;
     private readonly IStore _store;
+    private readonly IBuildRepository _buildRepository;
 
-    public DeployedFileService(IDeployedFileRepository deployedFileRepository, IStore store)
+    public DeployedFileService(IDeployedFileRepository deployedFileRepository, IStore store, IBuildRepository buildRepository)
     {
         _deployedFileRepository = deployedFileRepository;
         _store = store;
+        _buildRepository = buildRepository;
     }
 
     public void FileDeployed(Site site, string path, byte[] fileContents)
@@ -88,5 +90,33 @@ public class DeployedFileService : IDeployedFileService
         }
 
         return false;
+    }
+
+    public DeployChanges GetPendingChanges(Site site)
+    {
+        var changes = new DeployChanges();
+        var deployedFiles = _deployedFileRepository.GetBySiteId(site.Id).ToList();
+        var build = _buildRepository.GetLatestSuccessfulBuild(site.Id);
+        var buildPath = build != null ? _store.GetBuildPath(build) : null;
+        var buildFiles = buildPath != null
+            ? _store.FileList(buildPath).Select(x => x.Replace('\\', '/')).Where(x => x != "__removal.txt").ToList()
+            : new List<string>();
+
+        foreach (var file in buildFiles)
+        {
+            var deployedFile = deployedFiles.FirstOrDefault(x => x.Path == file);
+            if (deployedFile == null)
+            {
+                changes.Created.Add(file);
+            }
+            else if (!IsFileDeployed(site, file, _store.FileGetBytes(Path.Combine(buildPath!, file))))
+            {
+                changes.Updated.Add(file);
+            }
+        }
+
+        changes.Deleted.AddRange(deployedFiles.Select(x => x.Path).Where(x => !buildFiles.Contains(x)));
+
+        return changes;
     }
 }

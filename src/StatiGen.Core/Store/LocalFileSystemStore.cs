@@ -154,7 +154,7 @@ public class LocalFileSystemStore : IStore
         var info = new DirectoryInfo(path);
         if (info.Exists)
         {
-            return Directory.GetFiles(path, "*.*", SearchOption.AllDirectories).Select(x => SanitisePath(x.Replace(path, ""))).ToList();
+            return Directory.GetFiles(path, "*.*", SearchOption.AllDirectories).Select(x => SanitisePath(Path.GetRelativePath(path, x))).ToList();
         }
 
         return new List<string>();
@@ -292,7 +292,7 @@ public class LocalFileSystemStore : IStore
         path = path.Replace('\\', Path.DirectorySeparatorChar);
         path = path.Replace('/', Path.DirectorySeparatorChar);
         path = path.TrimEnd(Path.DirectorySeparatorChar);
-        path = path.TrimStart(Path.DirectorySeparatorChar);
+        path = Path.IsPathFullyQualified(path) ? path : path.TrimStart(Path.DirectorySeparatorChar);
 
         return path;
     }
