@@ -55,9 +55,9 @@ public class DataTests
     [Fact]
     public async Task GetSiteByNode_FindsTheSiteWhoseRootHoldsTheNode()
     {
-        var singleRoot = await _fixture.PageAsync("Single root", publish: false);
+        var singleRoot = await _fixture.PageAsync("Single root");
         var singleChild = await _fixture.PageAsync("Single child", singleRoot.Id, publish: false);
-        var multiRoot = await _fixture.PageAsync("Multi root", publish: false);
+        var multiRoot = await _fixture.PageAsync("Multi root");
         var multiItem = await _fixture.PageAsync("Multi item", multiRoot.Id, publish: false);
         var multiChild = await _fixture.PageAsync("Multi child", multiItem.Id, publish: false);
         var outside = await _fixture.PageAsync("Outside", publish: false);

@@ -1,9 +1,11 @@
 using System.Net;
 using System.Net.Sockets;
+using Hangfire;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using StatiGen.Core.Extensions;
 using StatiGen.Core.Models.Data;
 using StatiGen.Core.Repositories;
 using Umbraco.Cms.Core;
@@ -58,14 +60,22 @@ public sealed class UmbracoFixture : IAsyncLifetime
             ["Umbraco:CMS:WebRouting:UmbracoApplicationUrl"] = BaseUrl,
             ["StatiGen:RebuildOnPublishedContentType:0"] = "statigenTestBlocker",
             ["StatiGen:Logging:LogBuildEvents"] = "IMPORTANT,ERROR",
+            ["Umbraco:CMS:Global:HideTopLevelNodeFromPath"] = "false",
         });
         builder.WebHost.UseUrls(BaseUrl);
 
-        builder.CreateUmbracoBuilder()
+        // MVC looks for controllers from the entry assembly, which is the test runner here
+        builder.Services.AddMvc()
+            .AddApplicationPart(typeof(Umbraco.Cms.Web.Common.Controllers.RenderController).Assembly)
+            .AddApplicationPart(typeof(Umbraco.Cms.Web.Website.Controllers.SurfaceController).Assembly);
+        var umbracoBuilder = builder.CreateUmbracoBuilder()
             .AddBackOffice()
             .AddWebsite()
-            .AddComposers()
-            .Build();
+            .AddComposers();
+        // handed in as a site developer would
+        umbracoBuilder.StatiGenPostBuildActions().Append<SelectedAction>().Append<UnselectedAction>();
+        umbracoBuilder.StatiGenPostDeployActions().Append<SelectedAction>();
+        umbracoBuilder.Build();
 
         App = builder.Build();
         await App.BootUmbracoAsync();
@@ -97,7 +107,7 @@ public sealed class UmbracoFixture : IAsyncLifetime
         }
 
         var template = (await Get<ITemplateService>().CreateAsync(alias, alias,
-            "@inherits Umbraco.Cms.Web.Common.Views.UmbracoViewPage\n<html><body><h1>@Model.Name</h1><p>@Model.Value(\"text\")</p></body></html>",
+            "@using Umbraco.Extensions\n@inherits Umbraco.Cms.Web.Common.Views.UmbracoViewPage\n<html><body><h1>@Model.Name</h1><p>@Model.Value(\"text\")</p></body></html>",
             Constants.Security.SuperUserKey)).Result;
         var dataTypeService = Get<IDataTypeService>();
         var shortStringHelper = Get<IShortStringHelper>();
@@ -137,11 +147,14 @@ public sealed class UmbracoFixture : IAsyncLifetime
     /// </summary>
     public Site Site(int siteRootNode, string mode = "single", bool autoPublish = true, Action<Site>? configure = null)
     {
+        // the jobs of earlier publishes (of the root, say) finish before the site exists
+        Assert.True(WaitForJobs().GetAwaiter().GetResult());
         var group = Get<ISiteGroupRepository>().Insert(new SiteGroup { Name = "Group " + siteRootNode });
         var site = new Site
         {
             GroupId = group.Id,
             Name = "Site " + siteRootNode,
+            Builder = StatiGen.Core.Builders.StaticHtmlBuilder.BuilderIdentifier,
             Mode = mode,
             AutoPublish = autoPublish,
             SiteRootNode = siteRootNode,
@@ -173,6 +186,12 @@ public sealed class UmbracoFixture : IAsyncLifetime
 
         return condition();
     }
+
+    public static Task<bool> WaitForJobs() => WaitFor(() =>
+    {
+        var statistics = JobStorage.Current.GetMonitoringApi().GetStatistics();
+        return statistics.Enqueued == 0 && statistics.Processing == 0;
+    });
 
     public async Task DisposeAsync()
     {

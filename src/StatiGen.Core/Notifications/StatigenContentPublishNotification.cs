@@ -76,11 +76,13 @@ namespace StatiGen.Core.Notifications
 
             foreach (var node in publishedEntities)
             {
-                BackgroundJob.Enqueue(() => HandleNode(node.Id, userId));
+                // the published entity remembers what the publish changed; the job reloads the node, which does not
+                var isNew = node.WasPropertyDirty("Id") || node.WasPropertyDirty("Published");
+                BackgroundJob.Enqueue(() => HandleNode(node.Id, userId, isNew));
             }
         }
 
-        public void HandleNode(int nodeId, int userId = -100)
+        public void HandleNode(int nodeId, int userId = -100, bool isNew = false)
         {
             using var ctx = _umbracoContextFactory.EnsureUmbracoContext();
 
@@ -104,7 +106,7 @@ namespace StatiGen.Core.Notifications
 
                 if (site.AutoPublish && isDescendant)
                 {
-                    UpdatePendingChange(site, node);
+                    UpdatePendingChange(site, node, isNew);
 
                     _performanceLoggingService.Log<StatigenContentPublishNotification>($"Building Page {node.Id}");
 
@@ -198,10 +200,9 @@ namespace StatiGen.Core.Notifications
             return site;
         }
 
-        private void UpdatePendingChange(Site site, IContent node)
+        private void UpdatePendingChange(Site site, IContent node, bool isNew)
         {
             _performanceLoggingService.Log<StatigenContentPublishNotification>($"Update Pending Change {node.Id}");
-            var isNew = node.WasPropertyDirty("Id") || node.WasPropertyDirty("Published");
             if (isNew)
             {
                 _pendingChangeService.Created(site.Id, node.Id);

@@ -674,8 +674,12 @@ namespace StatiGen.Core.Services
         {
             var buildResponse = new BuildResponse()
             {
-                Result = true
+                Result = PrepareBuildFolder(build, site)
             };
+            if (!buildResponse.Result)
+            {
+                buildResponse.Message = "The build folder could not be prepared";
+            }
             return buildResponse;
         }
 

@@ -3,6 +3,7 @@ using Cultiv.Hangfire;
 using Hangfire;
 using Microsoft.Extensions.DependencyInjection;
 using StatiGen.Core.BackgroundTasks;
+using StatiGen.Core.Builders;
 using StatiGen.Core.Components;
 using StatiGen.Core.Extensions;
 using StatiGen.Core.Interfaces;
@@ -25,7 +26,7 @@ public class StatiGenComposer : IComposer
         builder.AddComponent<StatigenComponent>();
 
         builder.Services.AddHostedService<CleanBuilds>(); 
-        builder.StatiGenBuilders();
+        builder.StatiGenBuilders().Append<StaticHtmlBuilder>();
         builder.StatiGenDeployers();
         builder.StatiGenTransformers();
         builder.StatiGenRelatedContentFinders();
