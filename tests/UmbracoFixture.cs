@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using StatiGen.Core.Builders;
 using StatiGen.Core.Extensions;
 using StatiGen.Core.Models.Data;
 using StatiGen.Core.Repositories;
@@ -154,13 +155,14 @@ public sealed class UmbracoFixture : IAsyncLifetime
         {
             GroupId = group.Id,
             Name = "Site " + siteRootNode,
-            Builder = StatiGen.Core.Builders.StaticHtmlBuilder.BuilderIdentifier,
+            Builder = StaticHtmlBuilder.BuilderIdentifier,
+            Deployer = FolderDeployer.DeployerIdentifier,
             Mode = mode,
             AutoPublish = autoPublish,
             SiteRootNode = siteRootNode,
             ContentRootNode = siteRootNode,
             SourceUrl = BaseUrl,
-            DeployerOptions = new Dictionary<string, string>(),
+            DeployerOptions = new Dictionary<string, string> { [FolderDeployer.OptionPath] = Path.Combine(ContentRoot, "deploy", siteRootNode.ToString()) },
             Transformers = new List<string>(),
             Assets = new List<string>(),
             MultiSite = new List<MultiSiteItem>(),

@@ -27,7 +27,7 @@ public class StatiGenComposer : IComposer
 
         builder.Services.AddHostedService<CleanBuilds>(); 
         builder.StatiGenBuilders().Append<StaticHtmlBuilder>();
-        builder.StatiGenDeployers();
+        builder.StatiGenDeployers().Append<FolderDeployer>();
         builder.StatiGenTransformers();
         builder.StatiGenRelatedContentFinders();
         builder.StatiGenPostBuildActions();
