@@ -189,11 +189,19 @@ public sealed class UmbracoFixture : IAsyncLifetime
         return condition();
     }
 
-    public static Task<bool> WaitForJobs() => WaitFor(() =>
+    public static async Task<bool> WaitForJobs()
     {
-        var statistics = JobStorage.Current.GetMonitoringApi().GetStatistics();
-        return statistics.Enqueued == 0 && statistics.Processing == 0;
-    });
+        static bool Idle()
+        {
+            var statistics = JobStorage.Current.GetMonitoringApi().GetStatistics();
+            return statistics.Enqueued == 0 && statistics.Processing == 0;
+        }
+
+        // twice, a moment apart: a job that was just fetched is briefly neither enqueued nor processing
+        var idle = await WaitFor(Idle);
+        await Task.Delay(300);
+        return idle && await WaitFor(Idle);
+    }
 
     public async Task DisposeAsync()
     {
