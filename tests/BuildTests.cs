@@ -72,19 +72,23 @@ public class BuildTests
     {
         var root = await _fixture.PageAsync("Unpublish root");
         var site = _fixture.Site(root.Id);
-        var page = await _fixture.PageAsync("Unpublish page", root.Id);
+        await _fixture.PageAsync("Unpublish kept", root.Id);
         await NextBuild(site, 0);
+        var page = await _fixture.PageAsync("Unpublish page", root.Id);
+        await NextBuild(site, 1);
 
         _fixture.Get<IContentService>().Unpublish(page);
 
-        var removal = Builds(site)[1];
+        var removal = Builds(site)[2];
         Assert.Equal(("removal", "success"), (removal.BuildType, removal.Status));
         Assert.Equal("unpublished", PendingAction(site, page.Id));
         Assert.False(Directory.Exists(BuildFile(removal, "unpublish-root/unpublish-page")));
 
+        // each build folder merges the builds since the last full build, removals included
         await _fixture.PageAsync("Unpublish other", root.Id);
-        var later = await NextBuild(site, 2);
+        var later = await NextBuild(site, 3);
         Assert.True(File.Exists(BuildFile(later, "unpublish-root/unpublish-other/index.html")));
+        Assert.True(File.Exists(BuildFile(later, "unpublish-root/unpublish-kept/index.html")));
         Assert.False(Directory.Exists(BuildFile(later, "unpublish-root/unpublish-page")));
     }
 
