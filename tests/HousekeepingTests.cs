@@ -107,9 +107,9 @@ public class HousekeepingTests
         var site = await SiteAsync("Clean builds root");
         var builds = _fixture.Get<IBuildRepository>();
         var store = _fixture.Get<IStore>();
-        Build Build(string type)
+        Build Build(string type, string status = "success")
         {
-            var build = builds.Insert(new Build { SiteId = site.Id, BuildType = type, Status = "success" });
+            var build = builds.Insert(new Build { SiteId = site.Id, BuildType = type, Status = status });
             store.DirectoryCreate(store.GetBuildPath(build));
             return build;
         }
@@ -120,12 +120,13 @@ public class HousekeepingTests
         _fixture.Get<IDeployRepository>().Insert(new Deploy { SiteId = site.Id, BuildId = deployed.Id, Status = "success" });
         var lastFull = Build("full");
         var latest = Build("incremental");
+        var failedFull = Build("full", "error"); // a failed full build does not start a new chain
 
         var cleanBuilds = _fixture.Get<IEnumerable<IHostedService>>().OfType<CleanBuilds>().Single();
         await cleanBuilds.PerformExecuteAsync(null);
 
         Assert.False(store.DirectoryExists(store.GetBuildPath(dropped)));
-        Assert.All(new[] { firstFull, deployed, lastFull, latest }, x => Assert.True(store.DirectoryExists(store.GetBuildPath(x))));
+        Assert.All(new[] { firstFull, deployed, lastFull, latest, failedFull }, x => Assert.True(store.DirectoryExists(store.GetBuildPath(x))));
     }
 
     [Fact]
