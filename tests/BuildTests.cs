@@ -54,6 +54,12 @@ public class BuildTests
         Assert.Equal("success", third.Status);
         Assert.True(File.Exists(BuildFile(third, "publish-root/publish-renamed/index.html")));
         Assert.False(Directory.Exists(BuildFile(third, "publish-root/publish-page")));
+
+        // a later build merges the rename's build, and its removal, too
+        await _fixture.PageAsync("Publish other", root.Id);
+        var fourth = await NextBuild(site, 3);
+        Assert.True(File.Exists(BuildFile(fourth, "publish-root/publish-other/index.html")));
+        Assert.False(Directory.Exists(BuildFile(fourth, "publish-root/publish-page")));
     }
 
     [Fact]

@@ -748,22 +748,19 @@ namespace StatiGen.Core.Services
 
                 _performanceLoggingService.Log<BuildService>($"PreparingBuildFolder - Ready to process removals {buildItem.Id}");
                 // Check for any removal build files in source folder
-                if (buildItem.BuildType == "removal")
+                if (_store.FileExists(buildSourcePath + "/__removal.txt"))
                 {
-                    if (_store.FileExists(buildSourcePath + "/__removal.txt"))
+                    // Get removal txt lines
+                    var fileLines = _store.FileGetString(buildSourcePath + "/__removal.txt");
+
+                    if (!string.IsNullOrWhiteSpace(fileLines))
                     {
-                        // Get removal txt lines
-                        var fileLines = _store.FileGetString(buildSourcePath + "/__removal.txt");
+                        // Turn into folder path
+                        var folder = _store.GetBuildPath(build, fileLines);
 
-                        if (!string.IsNullOrWhiteSpace(fileLines))
+                        if (folder != null)
                         {
-                            // Turn into folder path
-                            var folder = _store.GetBuildPath(build, fileLines);
-
-                            if (folder != null)
-                            {
-                                _store.CleanPath(folder);
-                            }
+                            _store.CleanPath(folder);
                         }
                     }
                 }
