@@ -131,9 +131,7 @@ public class BuildRepository : IBuildRepository
     /// </summary>
     public List<Build> GetSiteBuildsSinceLastFull(int siteId)
     {
-        var lastFull = GetLatestFullBuild(siteId);
-
-        return GetBySite(siteId).Where(x => lastFull == null || x.Id >= lastFull.Id).ToList();
+        return GetSiteBuildsFromLastFullUntilBuildId(siteId, int.MaxValue);
     }
 
     /// <summary>
