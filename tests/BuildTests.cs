@@ -60,6 +60,25 @@ public class BuildTests
         var fourth = await NextBuild(site, 3);
         Assert.True(File.Exists(BuildFile(fourth, "publish-root/publish-other/index.html")));
         Assert.False(Directory.Exists(BuildFile(fourth, "publish-root/publish-page")));
+
+        // renamed twice between two of its builds: the build removes both old folders, and so do the later ones
+        var sites = _fixture.Get<ISiteRepository>();
+        site.AutoPublish = false;
+        sites.Update(site.Id, site);
+        page.Name = "Publish twice";
+        contentService.Save(page);
+        contentService.Publish(page, new[] { "*" });
+        Assert.True(await UmbracoFixture.WaitForJobs());
+        site.AutoPublish = true;
+        sites.Update(site.Id, site);
+        page.Name = "Publish thrice";
+        contentService.Save(page);
+        contentService.Publish(page, new[] { "*" });
+        await NextBuild(site, 4);
+        await _fixture.PageAsync("Publish last", root.Id);
+        var sixth = await NextBuild(site, 5);
+        Assert.True(File.Exists(BuildFile(sixth, "publish-root/publish-thrice/index.html")));
+        Assert.False(Directory.Exists(BuildFile(sixth, "publish-root/publish-renamed")));
     }
 
     [Fact]

@@ -753,10 +753,10 @@ namespace StatiGen.Core.Services
                     // Get removal txt lines
                     var fileLines = _store.FileGetString(buildSourcePath + "/__removal.txt");
 
-                    if (!string.IsNullOrWhiteSpace(fileLines))
+                    foreach (var fileLine in (fileLines ?? string.Empty).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     {
                         // Turn into folder path
-                        var folder = _store.GetBuildPath(build, fileLines);
+                        var folder = _store.GetBuildPath(build, fileLine);
 
                         if (folder != null)
                         {

@@ -107,14 +107,15 @@ public class StaticHtmlBuilder : IBuilder
     }
 
     /// <summary>
-    ///     Removes the page's folder from the build, and notes it in __removal.txt for the builds that follow
+    ///     Removes the page's folder from the build, and adds it as a line to __removal.txt for the builds that follow
     /// </summary>
     public BuildResponse RemovePage(Build build, Site site, string removePath)
     {
         var relativePath = removePath.Trim('/');
+        var removalFile = _store.GetBuildPath(build, "__removal.txt");
 
         _store.CleanPath(_store.GetBuildPath(build, relativePath));
-        _store.FileSave(_store.GetBuildPath(build, "__removal.txt"), relativePath);
+        _store.FileSave(removalFile, (_store.FileExists(removalFile) ? _store.FileGetString(removalFile) + "\n" : "") + relativePath);
 
         return new BuildResponse { Result = true };
     }
