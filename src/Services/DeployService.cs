@@ -127,7 +127,7 @@ public class DeployService : IDeployService
             return;
         }
 
-        RunDeploy(deployer, site, deployment, actions, changesOnly);
+        RunDeploy(deployer, site, deployment, actions, changesOnly).GetAwaiter().GetResult();
     }
 
     private async Task<bool> RunDeploy(IDeployer deployer,
