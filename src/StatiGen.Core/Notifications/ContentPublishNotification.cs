@@ -56,10 +56,12 @@ namespace StatiGen.Core.Notifications
             _performanceLoggingService.Log<ContentPublishNotification>("Loop over Published Entities");
             foreach(var node in publishedEntities)
             {
-                BackgroundJob.Enqueue(() => HandleNode(node.Id));
+                var newNode = (IRememberBeingDirty)node;
+                var isNew = newNode.WasPropertyDirty(nameof(node.Id)) || newNode.WasPropertyDirty(nameof(node.Published));
+                BackgroundJob.Enqueue(() => HandleNode(node.Id, isNew));
             }
         }
-        public void HandleNode(int nodeId)
+        public void HandleNode(int nodeId, bool isNew = false)
         {
             using var ctx = _umbracoContextFactory.EnsureUmbracoContext();
             var node = _contentService.GetById(nodeId);
@@ -77,7 +79,7 @@ namespace StatiGen.Core.Notifications
                 _performanceLoggingService.Log<ContentPublishNotification>($"Site is not null {node.Id}");
                 if (site.AutoPublish && containsRoot)
                 {
-                    UpdatePendingChange(site, node);
+                    UpdatePendingChange(site, node, isNew);
                     _performanceLoggingService.Log<ContentPublishNotification>($"Building Page {node.Id}");
                     _buildService.BuildPage(node.Id);
                     _performanceLoggingService.Log<ContentPublishNotification>($"Page Built {node.Id}");
@@ -122,11 +124,10 @@ namespace StatiGen.Core.Notifications
             return site;
         }
 
-        private void UpdatePendingChange(Site site, IContent node)
+        private void UpdatePendingChange(Site site, IContent node, bool isNew)
         {
             _performanceLoggingService.Log<ContentPublishNotification>($"Update Pending Change {node.Id}");
-            var newNode = (IRememberBeingDirty)node;
-            if (newNode.WasPropertyDirty(nameof(node.Id)) || newNode.WasPropertyDirty(nameof(node.Published)))
+            if (isNew)
             {
                 _pendingChangeService.Created(site.Id, node.Id);
                 _performanceLoggingService.Log<ContentPublishNotification>($"Pending Change Created {node.Id}");
