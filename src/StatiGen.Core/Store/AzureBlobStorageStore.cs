@@ -168,7 +168,7 @@ public class AzureBlobStorageStore : IStore
                         stream.Seek(0, SeekOrigin.Begin);
                     }
 
-                    _client.UploadBlob(newName, stream);
+                    _client.GetBlobClient(newName).Upload(stream, overwrite: true);
                 }
             }
 
@@ -318,7 +318,7 @@ public class AzureBlobStorageStore : IStore
 
         try
         {
-            _client.UploadBlob(path, new BinaryData(content));
+            _client.GetBlobClient(path).Upload(new BinaryData(content), overwrite: true);
 
             return true;
         }
