@@ -146,7 +146,7 @@ public class AzureBlobStorageStore : IStore
 
         try
         {
-            var items = _client.GetBlobsByHierarchy(prefix: source);
+            var items = _client.GetBlobsByHierarchy(prefix: source.TrimEnd('/') + "/");
             foreach (var item in items)
             {
                 if (item.IsBlob)
@@ -192,7 +192,7 @@ public class AzureBlobStorageStore : IStore
         try
         {
             // Need to list all files and delete them individually
-            var items = _client.GetBlobsByHierarchy(prefix: path);
+            var items = _client.GetBlobsByHierarchy(prefix: path.TrimEnd('/') + "/");
             foreach (var item in items)
             {
                 if (item.IsBlob)
@@ -249,7 +249,7 @@ public class AzureBlobStorageStore : IStore
             throw new Exception("Blob Storage Client is not available");
         }
 
-        if (_client.GetBlobsByHierarchy(prefix: path).Any())
+        if (_client.GetBlobsByHierarchy(prefix: path.TrimEnd('/') + "/").Any())
         {
             return true;
         }
