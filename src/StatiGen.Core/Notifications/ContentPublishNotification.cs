@@ -5,7 +5,6 @@ using StatiGen.Core.Repositories;
 using StatiGen.Core.Services;
 using Umbraco.Cms.Core.Events;
 using Umbraco.Cms.Core.Models;
-using Umbraco.Cms.Core.Models.Entities;
 using Umbraco.Cms.Core.Notifications;
 using Umbraco.Cms.Core.Services;
 using Umbraco.Cms.Core.Web;
@@ -56,8 +55,7 @@ namespace StatiGen.Core.Notifications
             _performanceLoggingService.Log<ContentPublishNotification>("Loop over Published Entities");
             foreach(var node in publishedEntities)
             {
-                var newNode = (IRememberBeingDirty)node;
-                var isNew = newNode.WasPropertyDirty(nameof(node.Id)) || newNode.WasPropertyDirty(nameof(node.Published));
+                var isNew = node.WasPropertyDirty(nameof(node.Id)) || node.WasPropertyDirty(nameof(node.Published));
                 BackgroundJob.Enqueue(() => HandleNode(node.Id, isNew));
             }
         }

@@ -184,7 +184,7 @@ namespace StatiGen.Core.Notifications
 
             if (site is null)
             {
-                var ancestorIds = node.GetAncestorIds() is not null ? node.GetAncestorIds()?.ToList() : null;
+                var ancestorIds = node.GetAncestorIds()?.ToList();
                 if (ancestorIds is not null && ancestorIds.Any())
                 {
                     site = sites.Where(x => ((x.Mode == "single" && (ancestorIds.Contains(x.SiteRootNode) || node.Id == x.SiteRootNode)) || (x.Mode == "multi" && (x.MultiSite.Any(y => ancestorIds.Contains(y.Id)) || x.MultiSite.Any(y => y.Id == node.Id))))).ToList().FirstOrDefault();

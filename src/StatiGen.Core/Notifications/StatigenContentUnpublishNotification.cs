@@ -69,7 +69,7 @@ namespace StatiGen.Core.Notifications
             var site = sites.FirstOrDefault(x => ((x.Mode == "single" && node.Id == x.SiteRootNode) || (x.Mode == "multi" && x.MultiSite.Any(y => y.Id == node.Id))));
             if (site is null)
             {
-                var ancestorIds = node.GetAncestorIds() is not null ? node.GetAncestorIds()?.ToList() : null;
+                var ancestorIds = node.GetAncestorIds()?.ToList();
                 if (ancestorIds is not null && ancestorIds.Any())
                 {
                     site = sites.Where(x => ((x.Mode == "single" && (ancestorIds.Contains(x.SiteRootNode) || node.Id == x.SiteRootNode)) || (x.Mode == "multi" && (x.MultiSite.Any(y => ancestorIds.Contains(y.Id)) || x.MultiSite.Any(y => y.Id == node.Id))))).ToList().FirstOrDefault();

@@ -221,7 +221,7 @@ namespace StatiGen.Core.Services
 
             _ = _siteRepository.Update(site.Id, site);
 
-            return new BuildResponse { Result = true }; ;
+            return new BuildResponse { Result = true };
         }
 
         private BuildResponse BuildSiteSingle(BuildResponse buildResponse, IPublishedContentCache cache, Site site, Build build, IBuilder builder)
@@ -468,7 +468,7 @@ namespace StatiGen.Core.Services
                     }
 
                     builder.RemovePage(build, site, oldUrl);
-                };
+                }
             }
 
             if (buildResponse.Result)

@@ -56,16 +56,11 @@ public class DeployedFileService : IDeployedFileService
 
     public IEnumerable<DeployedFile> GetDeployedFiles(Site site)
     {
-        using (MD5.Create())
-        {
-            return _deployedFileRepository.GetBySiteId(site.Id);
-        }
+        return _deployedFileRepository.GetBySiteId(site.Id);
     }
 
     public bool IsFileNew(Site site, string path)
     {
-        using var md5 = MD5.Create();
-
         var deployedFile = _deployedFileRepository.GetBySiteAndPath(site.Id, path);
 
         if (deployedFile != null)

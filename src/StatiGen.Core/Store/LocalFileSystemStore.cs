@@ -46,9 +46,8 @@ public class LocalFileSystemStore : IStore
     public string GetSitePath(Site site, string path = "")
     {
         var storePath = GetWorkPath();
-        var escapedStorePath = SanitisePath(storePath);
 
-        return Path.Combine(_webHostEnvironment.ContentRootPath, escapedStorePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), path);
+        return Path.Combine(_webHostEnvironment.ContentRootPath, storePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), path);
     }
 
     public string GetBuildPath(Build build, string path = "")
@@ -61,9 +60,8 @@ public class LocalFileSystemStore : IStore
         }
 
         var storePath = GetWorkPath();
-        var escapedStorePath = SanitisePath(storePath);
 
-        return Path.Combine(_webHostEnvironment.ContentRootPath, escapedStorePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), "builds", build.Id.ToString(), path);
+        return Path.Combine(_webHostEnvironment.ContentRootPath, storePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), "builds", build.Id.ToString(), path);
     }
 
     public bool CopyPath(string source, string destination)
