@@ -39,9 +39,9 @@ public class BlockEditorFinder : IRelatedContentFinder
             var result = _propertyResolver.ResolvePropertyList(blockListItem.Content.Properties, options);
             if (result.Any())
             {
-                foreach (KeyValuePair<string, List<int>> nodeId in result)
+                foreach (KeyValuePair<string, List<int>> relatedProperty in result)
                 {
-                    nodeIds.AddRange(nodeId.Value);
+                    nodeIds.AddRange(relatedProperty.Value);
                 }
             }
         }

@@ -38,9 +38,9 @@ public class NestedContentFinder : IRelatedContentFinder
             var result = _propertyResolver.ResolvePropertyList(item.Properties, options);
             if (result.Any())
             {
-                foreach (KeyValuePair<string, List<int>> nodeId in result)
+                foreach (KeyValuePair<string, List<int>> relatedProperty in result)
                 {
-                    nodeIds.AddRange(nodeId.Value);
+                    nodeIds.AddRange(relatedProperty.Value);
                 }
             }
         }

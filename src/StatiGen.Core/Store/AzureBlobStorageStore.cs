@@ -18,14 +18,14 @@ namespace StatiGen.Core.Store;
 
 public class AzureBlobStorageStore : IStore
 {
-    private readonly ILogger<LocalFileSystemStore> _logger;
+    private readonly ILogger<AzureBlobStorageStore> _logger;
     private readonly ISettingsService _settings;
     private readonly ISiteRepository _siteRepository;
 
     private readonly AzureBlobStorageOptions _azureBlobStorageOptions;
     private readonly BlobContainerClient? _client;
 
-    public AzureBlobStorageStore(ILogger<LocalFileSystemStore> logger, ISettingsService settingsService, ISiteRepository siteRepository)
+    public AzureBlobStorageStore(ILogger<AzureBlobStorageStore> logger, ISettingsService settingsService, ISiteRepository siteRepository)
     {
         _logger = logger;
         _settings = settingsService;
@@ -83,9 +83,8 @@ public class AzureBlobStorageStore : IStore
     public string GetArchiveSitePath(Site site, string path = "")
     {
         var storePath = GetArchivePath();
-        var escapedStorePath = SanitisePath(storePath);
 
-        return Path.Combine(escapedStorePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), path);
+        return Path.Combine(storePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), path);
     }
 
     public string GetArchiveBuildPath(Build build, string path = "")
@@ -98,9 +97,8 @@ public class AzureBlobStorageStore : IStore
         }
 
         var storePath = GetArchivePath();
-        var escapedStorePath = SanitisePath(storePath);
 
-        return Path.Combine(escapedStorePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), "builds", build.Id.ToString(), path);
+        return Path.Combine(storePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), "builds", build.Id.ToString(), path);
     }
 
 
@@ -114,9 +112,8 @@ public class AzureBlobStorageStore : IStore
     public string GetSitePath(Site site, string path = "")
     {
         var storePath = GetWorkPath();
-        var escapedStorePath = SanitisePath(storePath);
 
-        return Path.Combine(escapedStorePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), path);
+        return Path.Combine(storePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), path);
     }
 
     public string GetBuildPath(Build build, string path = "")
@@ -129,9 +126,8 @@ public class AzureBlobStorageStore : IStore
         }
 
         var storePath = GetWorkPath();
-        var escapedStorePath = SanitisePath(storePath);
 
-        return Path.Combine(escapedStorePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), "builds", build.Id.ToString(), path);
+        return Path.Combine(storePath, "groups", site.GroupId.ToString(), "sites", site.Id.ToString(), "builds", build.Id.ToString(), path);
     }
 
     public bool CopyPath(string source, string destination)
@@ -344,7 +340,6 @@ public class AzureBlobStorageStore : IStore
     private string SanitisePath(string path)
     {
         path = path.Replace('\\', '/');
-        path = path.Replace('/', '/');
         path = path.TrimEnd(Path.DirectorySeparatorChar);
         path = path.TrimStart(Path.DirectorySeparatorChar);
 
