@@ -2,6 +2,7 @@ using StatiGen.Core.Models.Data;
 using StatiGen.Core.Repositories;
 using StatiGen.Core.Services;
 using StatiGen.Core.Store;
+using Umbraco.Cms.Core.Models.ContentEditing;
 using Umbraco.Cms.Core.Services;
 using Xunit;
 
@@ -79,6 +80,39 @@ public class BuildTests
         var sixth = await NextBuild(site, 5);
         Assert.True(File.Exists(BuildFile(sixth, "publish-root/publish-thrice/index.html")));
         Assert.False(Directory.Exists(BuildFile(sixth, "publish-root/publish-renamed")));
+
+        // renamed to a segment that its parent's segment holds: the page's own old folder is removed
+        page.Name = "Publish";
+        contentService.Save(page);
+        contentService.Publish(page, new[] { "*" });
+        var seventh = await NextBuild(site, 6);
+        Assert.True(File.Exists(BuildFile(seventh, "publish-root/publish/index.html")));
+        Assert.False(Directory.Exists(BuildFile(seventh, "publish-root/publish-thrice")));
+
+        // a renamed page that can't be fetched fails its build, even when its child builds
+        await _fixture.PageAsync("Publish child", page.Id);
+        await NextBuild(site, 7);
+        page.TemplateId = null;
+        page.Name = "Publish untemplated";
+        contentService.Save(page);
+        contentService.Publish(page, new[] { "*" });
+        Assert.True(await UmbracoFixture.WaitForJobs());
+        Assert.Equal("error", Builds(site)[8].Status);
+        Assert.True(sites.GetById(site.Id)!.DeployBlocked);
+
+        // renamed where its segment is not in its url (a domain's root): the build keeps the page
+        var domainRoot = await _fixture.PageAsync("Publish domain root");
+        var domainSite = _fixture.Site(domainRoot.Id);
+        await _fixture.Get<IDomainService>().UpdateDomainsAsync(domainRoot.Key, new DomainsUpdateModel
+        {
+            Domains = new[] { new DomainModel { DomainName = _fixture.BaseUrl + "/publish-domain", IsoCode = "en-US" } },
+        });
+        domainRoot.Name = "Publish domain renamed";
+        contentService.Save(domainRoot);
+        contentService.Publish(domainRoot, new[] { "*" });
+        var domainBuild = await NextBuild(domainSite, 0);
+        Assert.Equal("success", domainBuild.Status);
+        Assert.Contains("Publish domain renamed", File.ReadAllText(BuildFile(domainBuild, "publish-domain/index.html")));
     }
 
     [Fact]
@@ -232,5 +266,11 @@ public class BuildTests
         Assert.False(response.Result);
         Assert.Contains("missing.css", response.Message);
         Assert.True(_fixture.Get<ISiteRepository>().GetById(missingAsset.Id)!.DeployBlocked);
+
+        var noNodes = _fixture.Site(root.Id, "multi", autoPublish: false, configure: x =>
+            x.MultiSite = new List<MultiSiteItem> { new() { Id = root.Id, ContentNodes = new[] { 987654 } } });
+        response = buildService.BuildSite(noNodes.Id);
+        Assert.False(response.Result);
+        Assert.Contains("Site nodes could not be found.", response.Message);
     }
 }

@@ -266,7 +266,7 @@ namespace StatiGen.Core.Services
                 nodes.AddRange(nodeSet.ContentNodes.Select(x => cache.GetById(x)).ToList());
             }
 
-            if (!nodes.Any())
+            if (!nodes.Any(x => x != null))
             {
                 buildResponse.Result = false;
                 buildResponse.Message = "Site nodes could not be found.";
@@ -454,6 +454,11 @@ namespace StatiGen.Core.Services
                     {
                         foreach (IPublishedContent descendant in descendants)
                         {
+                            if (!buildResponse.Result)
+                            {
+                                break;
+                            }
+
                             buildResponse = builder.BuildPage(build, site, descendant);
                         }
                     }
@@ -464,7 +469,14 @@ namespace StatiGen.Core.Services
                     var oldUrl = page.Url(mode: UrlMode.Relative).TrimStart('/');
                     if (page.UrlSegment != null)
                     {
-                        oldUrl = oldUrl.Replace(page.UrlSegment, oldSegment);
+                        var index = oldUrl.LastIndexOf(page.UrlSegment);
+                        if (index < 0)
+                        {
+                            // the segment is not part of the url (a hidden top level node, a domain's root): no old folder
+                            continue;
+                        }
+
+                        oldUrl = oldUrl.Remove(index, page.UrlSegment.Length).Insert(index, oldSegment);
                     }
 
                     builder.RemovePage(build, site, oldUrl);
