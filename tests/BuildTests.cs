@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using StatiGen.Core.Models.Data;
 using StatiGen.Core.Repositories;
 using StatiGen.Core.Services;
@@ -272,5 +274,24 @@ public class BuildTests
         response = buildService.BuildSite(noNodes.Id);
         Assert.False(response.Result);
         Assert.Contains("Site nodes could not be found.", response.Message);
+
+        // a source that keeps failing is fetched three times, then the build fails
+        var failing = new TcpListener(IPAddress.Loopback, 0);
+        failing.Start();
+        var fetches = 0;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await failing.AcceptTcpClientAsync();
+                await client.GetStream().ReadAtLeastAsync(new byte[4096], 1);
+                Interlocked.Increment(ref fetches);
+                await client.GetStream().WriteAsync("HTTP/1.1 500 Internal Server Error\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+            }
+        });
+        var failingSource = _fixture.Site(root.Id, autoPublish: false, configure: x => x.SourceUrl = $"http://127.0.0.1:{((IPEndPoint)failing.LocalEndpoint).Port}");
+        Assert.False(buildService.BuildSite(failingSource.Id).Result);
+        Assert.Equal(3, fetches);
+        failing.Stop();
     }
 }

@@ -52,7 +52,7 @@ public class StaticHtmlBuilder : IBuilder
         }
         catch (Exception ex)
         {
-            if (attempt < MaxAttempts)
+            if (attempt + 1 < MaxAttempts)
             {
                 return BuildPage(build, site, node, attempt + 1);
             }
