@@ -172,6 +172,7 @@ public class AzureBlobStorageStore : IStore
         }
         catch (Exception ex)
         {
+            _logger.LogError(ex, "An exception occurred");
             return false;
         }
     }
@@ -207,6 +208,7 @@ public class AzureBlobStorageStore : IStore
         }
         catch (Exception ex)
         {
+            _logger.LogError(ex, "An exception occurred");
             return false;
         }
     }
@@ -232,6 +234,7 @@ public class AzureBlobStorageStore : IStore
         }
         catch (Exception ex)
         {
+            _logger.LogError(ex, "An exception occurred");
             return false;
         }
     }
@@ -300,6 +303,7 @@ public class AzureBlobStorageStore : IStore
         }
         catch (Exception ex)
         {
+            _logger.LogError(ex, "An exception occurred");
             return false;
         }
     }
@@ -320,6 +324,7 @@ public class AzureBlobStorageStore : IStore
         }
         catch (Exception ex)
         {
+            _logger.LogError(ex, "An exception occurred");
             return false;
         }
     }
@@ -340,8 +345,8 @@ public class AzureBlobStorageStore : IStore
     private string SanitisePath(string path)
     {
         path = path.Replace('\\', '/');
-        path = path.TrimEnd(Path.DirectorySeparatorChar);
-        path = path.TrimStart(Path.DirectorySeparatorChar);
+        path = path.TrimEnd('/');
+        path = path.TrimStart('/');
 
         return path;
     }
